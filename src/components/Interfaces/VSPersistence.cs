@@ -10,5 +10,6 @@ namespace Mathcad.Components
         void Save(System.Runtime.InteropServices.ComTypes.IStream pStm,
                      System.Boolean fClearDirty,
                      System.Boolean old);
+        long MaxSize { get; }
     }
 }
