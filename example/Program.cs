@@ -1,5 +1,6 @@
 // Does Mathcad's part: creates a component joined to a VisSim executive (the stand-in in
-// stubs/) and evaluates it with Mathcad values, then prints each output's elements.
+// stubs/) and evaluates it with Mathcad values, then prints each output's elements; saves the
+// first output on the host's memory stream (the stand-in in stubs/) and prints it loaded back.
 using System;
 using Mathcad.Automation;
 using Mathcad.Components;
@@ -53,5 +54,12 @@ static class Program
         for (int i = 0; i < outputs.Length; i++) {
             Console.WriteLine("output " + i + ": " + Show((MatrixValue)outputs[i]));
         }
+
+        // The host saves the first output on its memory stream and loads it into a new value.
+        Ole32.ComStream saved = new Ole32.ComStream();
+        ((VSDataValue)outputs[0]).Save(saved.Stream, true);
+        VSDataValue loaded = new VSDataValue();
+        loaded.Load(new Ole32.ComStream(saved.Bytes).Stream);
+        Console.WriteLine("output 0 saved in " + saved.Bytes.Length + " bytes, loaded: " + Show(loaded));
     }
 }

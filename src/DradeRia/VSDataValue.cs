@@ -595,7 +595,9 @@ namespace Mathcad.Components
                                 Matrix.set___nd4735e3a265e16eee03f5971(i, j, str);
                             } else {
                                 object cvv = new VSDataValue();
-                                ((IPersistStream)cvv).Load(pStm);
+                                IntPtr unknown = Marshal.GetIUnknownForObject(pStm); // the inner Load releases its own reference
+                                ((IPersistStream)cvv).Load((IStream)Marshal.GetObjectForIUnknown(unknown));
+                                Marshal.Release(unknown);
                                 SetElement((uint)i, (uint)j, (IVSDataType)cvv);
                             }
                         } else {
@@ -672,7 +674,9 @@ namespace Mathcad.Components
                             } else {
                                 s.WriteSome(MatrixMarker);
                                 object obj = GetElement((uint)j, (uint)i);
-                                ((IPersistStream)obj).Save(pStm, false);
+                                IntPtr unknown = Marshal.GetIUnknownForObject(pStm); // the inner Save releases its own reference
+                                ((IPersistStream)obj).Save((IStream)Marshal.GetObjectForIUnknown(unknown), false);
+                                Marshal.Release(unknown);
                             }
                         }
                     }
@@ -713,7 +717,7 @@ namespace Mathcad.Components
                         if (str != null) {
                             size += str.Length * 2; // + trailer
                         } else {
-                            size += ((IVSPersistStream)element).MaxSize + 7; // concatenated Clsid stream + trailer
+                            size += ((IVSPersistStream)GetElement((uint)i, (uint)j)).MaxSize + 7; // concatenated Clsid stream + trailer
                         }
                         size += 7; // row col marker
                     }
