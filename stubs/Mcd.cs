@@ -144,31 +144,28 @@ namespace Mcd
         public MatVal SubMatrix(uint r0, uint r1, uint c0, uint c1)
         {
             MatVal m = new MatVal((int)(r1 - r0), (int)(c1 - c0), m_iarr != null);
-            for (int j = 0; j < m.cols; j++) {
-                for (int i = 0; i < m.rows; i++) {
-                    m.CopyElement(i, j, this, i + (int)r0, j + (int)c0);
-                }
-            }
+            m.CopyBlock(0, 0, this, (int)r0, (int)c0, m.rows, m.cols);
             return m;
         }
 
         /// <summary>Copies a matrix in with its top-left element at r, c.</summary>
         public void setmatrix(int r, int c, MatVal m)
         {
-            for (int j = 0; j < m.cols; j++) {
-                for (int i = 0; i < m.rows; i++) {
-                    CopyElement(r + i, c + j, m, i, j);
-                }
-            }
+            CopyBlock(r, c, m, 0, 0, m.rows, m.cols);
         }
 
-        void CopyElement(int i, int j, MatVal from, int fi, int fj)
+        /// <summary>Copies n rows by k columns of another matrix, from fr, fc, in at r, c.</summary>
+        void CopyBlock(int r, int c, MatVal from, int fr, int fc, int n, int k)
         {
-            int a = Addr(i, j), b = from.Addr(fi, fj);
-            m_rarr[a] = from.m_rarr[b];
-            ptrs[a] = from.ptrs[b];
-            if (m_iarr != null || from.m_iarr != null) {
-                set___nce238ef827ed91c0823e6167(i, j, from.get_imag(fi, fj));
+            for (int j = 0; j < k; j++) {
+                for (int i = 0; i < n; i++) {
+                    int a = Addr(r + i, c + j), b = from.Addr(fr + i, fc + j);
+                    m_rarr[a] = from.m_rarr[b];
+                    ptrs[a] = from.ptrs[b];
+                    if (m_iarr != null || from.m_iarr != null) {
+                        set___nce238ef827ed91c0823e6167(r + i, c + j, from.get_imag(fr + i, fc + j));
+                    }
+                }
             }
         }
     }
