@@ -141,6 +141,8 @@ public class DataValueTests
         double power = 0;
         Assert.Throws<ArgumentException>(() => value.GetUnitValue(8, ref power));
         Assert.Throws<ArgumentException>(() => value.SetUnitValue(-1, 1));
-        Assert.Throws<ArgumentException>(() => value.GetUnitName(7, ref name));
+        value.GetUnitName(7, ref name);
+        Assert.Equal("Money", name);
+        Assert.Throws<ArgumentException>(() => value.GetUnitName(8, ref name));
     }
 }

@@ -51,7 +51,9 @@ public class PersistenceTests
         complex.IsComplex = true;
         complex.Matrix.set___nce238ef827ed91c0823e6167(0, 1, -3);
         Assert.NotEqual(DataValueTests.Data(1, 1).Clsid, complex.Clsid);
-        VSDataValue loaded = Loaded(Saved(complex, false), false);
+        byte[] saved = Saved(complex, false);
+        Assert.True(complex.MaxSize >= saved.Length);
+        VSDataValue loaded = Loaded(saved, false);
         Assert.Equal(new double[] { 1, 2 }, loaded.Matrix.m_rarr);
         Assert.Equal(new double[] { 0, -3 }, loaded.Matrix.m_iarr);
 

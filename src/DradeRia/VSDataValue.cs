@@ -494,6 +494,9 @@ namespace Mathcad.Components
                 case 6:
                     result = "Substance";
                     break;
+                case 7:
+                    result = "Money";
+                    break;
                 default:
                     throw new ArgumentException();
             }
@@ -708,6 +711,9 @@ namespace Mathcad.Components
             get {
                 long size = 36 +                // header
                     Matrix.Rows * Matrix.Cols * 8;   // data
+                if (IsComplex) {
+                    size += 8 + Matrix.Rows * Matrix.Cols * 8; // complex format, count and data
+                }
                 if (Matrix.HasPtrs) { // needs exact bit array size
                     foreach (int addr in Matrix.m_parr) {
                         int i = Matrix.RowOf(addr);
