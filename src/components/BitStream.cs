@@ -54,7 +54,7 @@ namespace Mathcad.Components
                 buf[0] = 0xff;
                 WriteSome(buf);
                 WriteSome(BitConverter.GetBytes((ushort)0xffff));
-                WriteSome(BitConverter.GetBytes((uint)nLength));
+                WriteSome(BitConverter.GetBytes(nLength));
             } else
             {
                 throw SerializeException;

@@ -166,10 +166,9 @@ namespace Mathcad.Components
         {
             IMcxComponent c = (IMcxComponent)Unwrap(comp);
             try {        
-                SetProperty(c, "Origin", (int) origin);
+                SetProperty(c, "Origin", origin);
                 SetProperty(c, "CWD", cwd);                
-                Object result = c.Eval(inputs, Mcd.RuntimeOptions.the_unit_system);
-                return result;
+                return c.Eval(inputs, Mcd.RuntimeOptions.the_unit_system);
             } catch (InvalidCastException) {
                 throw (Exception)GetProperty(c, "LastError");
             } finally {

@@ -587,8 +587,7 @@ namespace Mathcad.Components
                 uint rows = s.ReadUInt() + 1;
                 s.ReadUInt();//dwElements        
 
-                InitNew(rows, cols, type == 3); // 3 = VT_MATRIX_COMPLEX
-#pragma warning disable 219
+                InitNew(rows, cols, type == (uint)VSDATATYPE.VT_MATRIX_COMPLEX);
                 for (int j = 0; j < cols; j++) {
                     for (int i = 0; i < rows; i++) { // read the real elemnts
                         double dd = s.ReadDouble();
@@ -597,11 +596,11 @@ namespace Mathcad.Components
                             if (str != null) {
                                 Matrix.set___nd4735e3a265e16eee03f5971(i, j, str);
                             } else {
-                                object cvv = new VSDataValue();
+                                VSDataValue element = new VSDataValue();
                                 IntPtr unknown = Marshal.GetIUnknownForObject(pStm); // the inner Load releases its own reference
-                                ((IPersistStream)cvv).Load((IStream)Marshal.GetObjectForIUnknown(unknown));
+                                element.Load((IStream)Marshal.GetObjectForIUnknown(unknown));
                                 Marshal.Release(unknown);
-                                SetElement((uint)i, (uint)j, (IVSDataType)cvv);
+                                SetElement((uint)i, (uint)j, element);
                             }
                         } else {
                             Matrix.set___nd4735e3a265e16eee03f5971(i, j, dd);
@@ -610,8 +609,8 @@ namespace Mathcad.Components
                 }
 
                 if (IsComplex) { // and read the complex elemnts
-                    uint exttype = s.ReadUInt();//dwExtType
-                    uint extelements = s.ReadUInt();//dwExtElements
+                    s.ReadUInt();//dwExtType
+                    s.ReadUInt();//dwExtElements
 
                     for (int k = 0; k < cols; k++) {
                         for (int l = 0; l < rows; l++) {
@@ -620,7 +619,6 @@ namespace Mathcad.Components
                         }
                     }
                 }
-#pragma warning restore 219
             } finally {
                 Marshal.ReleaseComObject(pStm);
             }
